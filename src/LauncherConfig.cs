@@ -5,8 +5,8 @@ namespace Launcher
 {
     public static class LauncherConfig
     {
-        /// <summary>远程服务地址</summary>
-        public const string BaseUrl = "https://api.campus-portal.example";
+        /// <summary>远程服务地址，设置环境变量 LAUNCHER_BASE_URL 时以它为准</summary>
+        public static string BaseUrl => Environment.GetEnvironmentVariable("LAUNCHER_BASE_URL") ?? "https://api.campus-portal.example";
 
         /// <summary>OAuth2 客户端标识</summary>
         public const string ClientId = "your-client-id";

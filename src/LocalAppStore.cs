@@ -85,13 +85,13 @@ namespace Launcher
             }
         }
 
-        /// <summary>清理旧版本遗留在本地应用数据里的应用子目录。</summary>
+        /// <summary>清理旧版本遗留在本地应用数据里的应用子目录；它正是当前应用目录时不动。</summary>
         public static void Cleanup()
         {
             try
             {
                 var legacyAppDirectory = LauncherConfig.LegacyAppDirectory;
-                if (!Directory.Exists(legacyAppDirectory))
+                if (!Directory.Exists(legacyAppDirectory) || string.Equals(legacyAppDirectory, LauncherConfig.AppDirectory, StringComparison.OrdinalIgnoreCase))
                 {
                     return;
                 }

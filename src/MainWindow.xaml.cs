@@ -142,7 +142,7 @@ public partial class MainWindow : Window
             SetProgress(100);
             LaunchApp(exePath);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
         }
         catch (Exception ex)
